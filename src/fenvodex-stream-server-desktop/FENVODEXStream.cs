@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -111,8 +112,7 @@ sealed class Tray : ApplicationContext {
         process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) {
             if (string.IsNullOrEmpty(e.Data)) return;
             try {
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            var message = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Data);
+                Dictionary<string, object> message = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(e.Data);
                 if (message.ContainsKey("url")) {
                     Uri candidate = new Uri((string)message["url"]);
                     if (candidate.Scheme != "http" || candidate.Host != "127.0.0.1" || candidate.AbsolutePath != "/server") return;
